@@ -1,0 +1,50 @@
+using System.Diagnostics;
+
+namespace PelraTro.ObjectPool
+{
+    public class ConcurrentArraySegmentManager<TData>
+    {
+        public static ConcurrentArraySegmentManager<TData> Instance = new ConcurrentArraySegmentManager<TData>();
+        volatile ConcurrentArraySegment<TData> arraySegment;
+
+        readonly object arraySegmentSwapSyncRoot = new object();
+
+        private ConcurrentArraySegmentManager()
+        {
+            arraySegment = DirtyPoolHelper.Get<ConcurrentArraySegment<TData>>();
+            arraySegment.Reset(true);
+        }
+
+        public ConcurrentArraySegment<TData>.ArrayChunkWrapper GetArrayChunk(int chunkLength)
+        {
+            ConcurrentArraySegment<TData> oldArraySegment = arraySegment;
+            ConcurrentArraySegment<TData>.ArrayChunkWrapper arraySegmentWrapper;
+            bool endOfFreespace;
+            while (!oldArraySegment.TryGetArrayChunk(chunkLength, out arraySegmentWrapper, out endOfFreespace))
+            {
+                lock (arraySegmentSwapSyncRoot)
+                {
+                    if (ReferenceEquals(oldArraySegment, arraySegment))
+                    {
+                        if (!endOfFreespace)
+                        {
+                            arraySegment = DirtyPoolHelper.Get<ConcurrentArraySegment<TData>>();
+                            arraySegment.Reset(true);
+                        }
+                        else
+                        {
+                            Trace.TraceWarning("!!!!!!!! Too large ArrayChunkWrapper requested: Count={0} -> create new BIG array in LOH ({1})" , chunkLength, typeof(TData));
+                            arraySegment = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance
+                                .CreateObject(() => new ConcurrentArraySegment<TData>(chunkLength));
+                            arraySegment.Reset(true);
+                        }
+                    }
+                    oldArraySegment = arraySegment;
+                }
+            }
+
+            return arraySegmentWrapper;
+        }
+
+    }
+}
