@@ -335,7 +335,7 @@ internal static partial class Module1
         request.ErrorCode = code;
         sbyte* text = 16u <= *(uint*)((byte*)reason + 20) ? *(sbyte**)reason : (sbyte*)reason;
         request.ErrorString = new string(text);
-        request.DataBack = new global::System.Collections.Generic.List<global::PelteTra.Bar>(0);
+        request.DataBack = global::PelraTro.ObjectPool.ConcurrentArraySegmentManager<global::PelteTra.Bar>.Instance.GetArrayChunk(0);
         if (request.isAsync)
         {
             request.Callback.Invoke(request.DataBack);

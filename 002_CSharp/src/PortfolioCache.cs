@@ -89,6 +89,40 @@ namespace PelteTra
             mQuoteMonitor = new ReaderWriterLock();
         }
 
+        //my orders
+        public void UpdateOrders(string portfolio, List<MyOrder> myorders)
+        {
+            CacheEntry cache = null;
+
+            try
+            {
+                mPortfolioMonitor.AcquireWriterLock(-1);
+
+                if (mInternalCache.TryGetValue(portfolio, out cache) == false)
+                {
+                    cache = new CacheEntry();
+                    mInternalCache.Add(portfolio, cache);
+                }
+
+                foreach (MyOrder o in myorders)
+                {
+                    if (MyOrder.IsActive(o))
+                        cache.ActiveOrderCache[o.id] = o;
+                    else
+                        cache.ActiveOrderCache.Remove(o.id);
+
+                    if (mNoCancelOrdersCaching && o.state == MyOrder.OrderState.ST_ORDER_STATE_CANCEL)
+                        cache.OrderCache.Remove(o.id);
+                    else
+                        cache.OrderCache[o.id] = o;
+                }
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseWriterLock();
+            }
+        }
+
         //my trades
         public void UpdateTrades(string portfolio, List<MyTrade> mytrades) 
         {
@@ -169,6 +203,41 @@ namespace PelteTra
             }
         }
 
+        //bid and ask of the last quote
+        public void UpdateOpenPosItem(ref OpenPos item)
+        {
+            Quote quote;
+
+            try
+            {
+                mQuoteMonitor.AcquireReaderLock(-1);
+
+                if (mQuoteCache.TryGetValue(item.security, out quote))
+                {
+                    item.Bid = quote.bid;
+                    item.Ask = quote.ask;
+                }
+            }
+            finally
+            {
+                mQuoteMonitor.ReleaseReaderLock();
+            }
+        }
+
+        //quotes
+        public void UpdateQuote(Quote quote)
+        {
+            try
+            {
+                mQuoteMonitor.AcquireWriterLock(-1);
+                mQuoteCache[quote.security_name] = quote;
+            }
+            finally
+            {
+                mQuoteMonitor.ReleaseWriterLock();
+            }
+        }
+
         //close positions
         public void UpdateClosePos(string portfolio, List<ClosePos> myclosepos)
         {
@@ -231,6 +300,31 @@ namespace PelteTra
             {
                 mPortfolioMonitor.ReleaseWriterLock();
             }
+        }
+
+        //return list of my portfolios
+        public List<Portfolio> GetMyPortfolios(string portfolio)
+        {
+            List<Portfolio> myportfolios = new List<Portfolio>();
+
+            CacheEntry cache = null;
+
+            try
+            {
+                mPortfolioMonitor.AcquireReaderLock(-1);
+
+                //get cache slot
+                if (mInternalCache.TryGetValue(portfolio, out cache))
+                {
+                    myportfolios.AddRange(cache.MyPortfolios.Values);
+                }
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseReaderLock();
+            }
+
+            return myportfolios;
         }
 
         //return list of my orders

@@ -36,6 +36,133 @@ namespace PelteTra
             mPortfolioMonitor = new ReaderWriterLock();
         }
 
+        //subscribe
+        public void subscribePortfolio(string portfolioName, IPortfolioListener listener)
+        {
+            List<IPortfolioListener> listeners = null;
+            bool first = false;
+
+            try
+            {
+                mPortfolioMonitor.AcquireWriterLock(-1);
+
+                if (mPortfolioSubscribers.TryGetValue(portfolioName, out listeners) == false)
+                {
+                    listeners = new List<IPortfolioListener>();
+                    mPortfolioSubscribers.Add(portfolioName, listeners);
+                }
+
+                if (listeners.Contains(listener))
+                    return;
+
+                listeners.Add(listener);
+                first = listeners.Count == 1;
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseWriterLock();
+            }
+
+            //what the cache holds
+            try
+            {
+                foreach (Portfolio portf in mPortfolioCache.GetMyPortfolios(portfolioName))
+                    listener.SetMyPortfolio(portf);
+
+                List<MyOrder> myorders = mPortfolioCache.GetMyOrders(portfolioName);
+                if (myorders.Count > 0)
+                    listener.SetMyOrders(myorders);
+
+                List<MyTrade> mytrades = mPortfolioCache.GetMyTrades(portfolioName);
+                if (mytrades.Count > 0)
+                    listener.SetMyTrades(mytrades);
+
+                List<OpenPos> openpos = mPortfolioCache.GetMyOpenPos(portfolioName);
+                if (openpos.Count > 0)
+                    listener.SetOpenPos(openpos);
+
+                List<ClosePos> closepos = mPortfolioCache.GetMyClosePos(portfolioName);
+                if (closepos.Count > 0)
+                    listener.SetClosePos(closepos);
+            }
+            catch (Exception)
+            {
+            }
+
+            //first listener
+            if (first)
+                mConnection.Session.SubscribePortfolio(portfolioName, this, true);
+        }
+
+        //unsubscribe
+        public void unsubscribePortfolio(string portfolioName, IPortfolioListener listener)
+        {
+            List<IPortfolioListener> listeners = null;
+
+            try
+            {
+                mPortfolioMonitor.AcquireWriterLock(-1);
+
+                if (mPortfolioSubscribers.TryGetValue(portfolioName, out listeners) == false || listeners.Remove(listener) == false || listeners.Count > 0)
+                    return;
+
+                mPortfolioSubscribers.Remove(portfolioName);
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseWriterLock();
+            }
+
+            //last listener
+            mConnection.Session.SubscribePortfolio(portfolioName, this, false);
+        }
+
+        //merge prices
+        public void MergePricesCb(Quote quote, Connection.eFlags flags)
+        {
+            if ((flags & Connection.eFlags.DISABLE_MERGE_ORDERS_WITH_PRICES) != 0)
+                return;
+
+            mPortfolioCache.UpdateQuote(quote);
+
+            List<string> portfolioNames = null;
+
+            try
+            {
+                mPortfolioMonitor.AcquireReaderLock(-1);
+                portfolioNames = new List<string>(mPortfolioSubscribers.Keys);
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseReaderLock();
+            }
+
+            foreach (string portfolioName in portfolioNames)
+            {
+                //positions with bid and ask
+                List<OpenPos> openpos = mPortfolioCache.GetMyOpenPos(portfolioName).FindAll(pos => pos.security == quote.security_name);
+                if (openpos.Count > 0)
+                {
+                    mPortfolioCache.UpdateOpenPos(portfolioName, openpos);
+                    FireOpenPosCb(portfolioName, openpos);
+                }
+
+                //orders with last price
+                List<MyOrder> myorders = mPortfolioCache.GetMyOrders(portfolioName).FindAll(order => order.security == quote.security_name);
+                if (myorders.Count > 0)
+                {
+                    for (int i = 0; i < myorders.Count; i++)
+                    {
+                        MyOrder order = myorders[i];
+                        order.lastPrice = quote.last;
+                        myorders[i] = order;
+                    }
+                    mPortfolioCache.UpdateOrders(portfolioName, myorders);
+                    FireOrdersCb(portfolioName, myorders);
+                }
+            }
+        }
+
         //notify
         public void NotifyMyClosePos(string portfolioName, List<ClosePos> closepos)
         {

@@ -4,7 +4,6 @@ using PelteTra;
 using PelraTro;
 using PelraTro.ObjectPool;
 using PelraTro.Model;
-using PelraTro.Printing;
 
 namespace PelviZa
 {

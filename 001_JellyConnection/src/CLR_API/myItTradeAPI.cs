@@ -566,4 +566,72 @@ namespace PelteTra
 
 		public string code { get; set; }
 	}
+
+	public struct Quote
+	{
+		public string exchange_name { get; set; }
+		public string security_name { get; set; }
+		public DateTime datetime { get; set; }
+		public double open { get; set; }
+		public double high { get; set; }
+		public double low { get; set; }
+		public double close { get; set; }
+		public double last { get; set; }
+		public double last_volume { get; set; }
+		public double volume { get; set; }
+		public double bid { get; set; }
+		public double ask { get; set; }
+		public double buy_volume { get; set; }
+		public double sell_volume { get; set; }
+		public double bid_volume { get; set; }
+		public double ask_volume { get; set; }
+		public double value { get; set; }
+		public double open_int { get; set; }
+		public double coupon { get; set; }
+		public double coupon_value { get; set; }
+		public int coupon_period { get; set; }
+		public DateTime coupon_date { get; set; }
+		public double @yield { get; set; }
+		public DateTime offer_date { get; set; }
+		public double offer_price { get; set; }
+		public double go_buy { get; set; }
+		public double go_sell { get; set; }
+		public double bgop { get; set; }
+		public double bgonp { get; set; }
+		public int status { get; set; }
+		public double price_min { get; set; }
+		public double price_max { get; set; }
+		public int lot_size { get; set; }
+		public double step_price { get; set; }
+		public int trading_status { get; set; }
+	}
+
+	public struct Bar
+	{
+		public enum BarsInterval {
+			Tick, Min1, Min5, Min10, Min15, Min30, H1, H2, H4, Day, Week, Month, Quarter, Year
+		}
+
+		public DateTime datetime { get; set; }
+		public double open { get; set; }
+		public double high { get; set; }
+		public double low { get; set; }
+		public double close { get; set; }
+		public double volume { get; set; }
+		public double open_int { get; set; }
+	}
+
+	public struct BidAsk
+	{
+		public double price { get; set; }
+		public double volume { get; set; }
+		public OrderType type { get; set; }
+	}
+
+	public struct BidaskSnapshot
+	{
+		public string exchange { get; set; }
+		public string security { get; set; }
+		public List<BidAsk> snapshot { get; set; }
+	}
 }

@@ -28,6 +28,52 @@ namespace PelraTro.Model
         }
 
         /// <summary>
+        /// 按周期创建时间段, 每次带自己的计算器(计算器保存bar队列)
+        /// </summary>
+        public static TimeFrame CreateTimeFrame(PelteTra.Bar.BarsInterval timeframe)
+        {
+            var name = GetTimeFrameName(timeframe);
+            var timeFrame = new TimeFrame(name, name.Replace(" ", ""), GetTimeFrameSeconds(timeframe));
+            switch (timeframe)
+            {
+                case PelteTra.Bar.BarsInterval.Tick: timeFrame.Calculator = new TimeFrameTick(); break;
+                case PelteTra.Bar.BarsInterval.Min1: timeFrame.Calculator = new TimeFrameMinute(1); break;
+                case PelteTra.Bar.BarsInterval.Min5: timeFrame.Calculator = new TimeFrameMinute(5); break;
+                case PelteTra.Bar.BarsInterval.Min10: timeFrame.Calculator = new TimeFrameMinute(10); break;
+                case PelteTra.Bar.BarsInterval.Min15: timeFrame.Calculator = new TimeFrameMinute(15); break;
+                case PelteTra.Bar.BarsInterval.Min30: timeFrame.Calculator = new TimeFrameMinute(30); break;
+                case PelteTra.Bar.BarsInterval.H1: timeFrame.Calculator = new TimeFrameHour(1); break;
+                case PelteTra.Bar.BarsInterval.H2: timeFrame.Calculator = new TimeFrameHour(2); break;
+                case PelteTra.Bar.BarsInterval.H4: timeFrame.Calculator = new TimeFrameHour(4); break;
+                case PelteTra.Bar.BarsInterval.Day: timeFrame.Calculator = new TimeFrameDay(); break;
+                case PelteTra.Bar.BarsInterval.Week: timeFrame.Calculator = new TimeFrameWeek(); break;
+                case PelteTra.Bar.BarsInterval.Month: timeFrame.Calculator = new TimeFrameMonth(); break;
+                case PelteTra.Bar.BarsInterval.Quarter: timeFrame.Calculator = new TimeFrameQuater(); break;
+                case PelteTra.Bar.BarsInterval.Year: timeFrame.Calculator = new TimeFrameYear(); break;
+            }
+            return timeFrame;
+        }
+
+        private static int GetTimeFrameSeconds(PelteTra.Bar.BarsInterval timeframe)
+        {
+            switch (timeframe)
+            {
+                case PelteTra.Bar.BarsInterval.Min1: return 60;
+                case PelteTra.Bar.BarsInterval.Min5: return 300;
+                case PelteTra.Bar.BarsInterval.Min10: return 600;
+                case PelteTra.Bar.BarsInterval.Min15: return 900;
+                case PelteTra.Bar.BarsInterval.Min30: return 1800;
+                case PelteTra.Bar.BarsInterval.H1: return 3600;
+                case PelteTra.Bar.BarsInterval.H2: return 7200;
+                case PelteTra.Bar.BarsInterval.H4: return 14400;
+                case PelteTra.Bar.BarsInterval.Day: return 86400;
+                case PelteTra.Bar.BarsInterval.Week: return 604800;
+                default:
+                    return 0;
+            }
+        }
+
+        /// <summary>
         /// tick
         /// </summary>
         public static readonly TimeFrame TimeFrameTick = new TimeFrame("Tick", "Tick", 0) { Calculator = new TimeFrameTick() };

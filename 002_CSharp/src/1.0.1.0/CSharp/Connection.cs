@@ -8,6 +8,8 @@ using System.Diagnostics.Contracts;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using PelraTro.Model;
+using PelraTro.ObjectPool;
 
 
 namespace PelteTra
@@ -26,7 +28,7 @@ namespace PelteTra
         public event Connection.ConnectionStateChanged connectionStateChanged;
 
         // trades recieved event
-        public delegate void TradesRecievedCb(List<Trade> trades);
+        public delegate void TradesRecievedCb(ConcurrentArraySegment<Trade>.ArrayChunkWrapper trades);
         public event Connection.TradesRecievedCb tradesRecieved;
         
         // alerts recieved callback
@@ -38,7 +40,7 @@ namespace PelteTra
         public event Connection.PriceUpdateCb priceUpdate;
 
         // Current Bid Ask 
-        public delegate void SetBidAsks(BidaskSnapshot bidasks);
+        public delegate void SetBidAsks(DomSnapshot bidasks);
         public event Connection.SetBidAsks setBidAsks;
 
         // logger cb 
@@ -78,7 +80,7 @@ namespace PelteTra
         internal void FireTradesCb(List<Trade> trades)
         { 
             if(tradesRecieved != null)
-                tradesRecieved(trades);
+                tradesRecieved(ToChunk(trades));
         }
         internal void FireAlertsCb(List<Alert> alerts)
         {
@@ -95,7 +97,14 @@ namespace PelteTra
         internal void FireBidAsksCb(BidaskSnapshot bidasks)
         {
             if (setBidAsks != null)
-                setBidAsks(bidasks);
+            {
+                int maxBidsVolumeIndex, maxAsksVolumeIndex;
+                var bids = ToDomLevels(bidasks.snapshot.Where(level => level.type == OrderType.Bid).OrderByDescending(level => level.price), out maxBidsVolumeIndex);
+                var asks = ToDomLevels(bidasks.snapshot.Where(level => level.type == OrderType.Ask).OrderBy(level => level.price), out maxAsksVolumeIndex);
+                var snapshot = DirtyPoolHelper.Get<DomSnapshot>();
+                snapshot.Reset(bids, asks, bidasks.exchange, bidasks.security, maxBidsVolumeIndex, maxAsksVolumeIndex);
+                setBidAsks(snapshot);
+            }
         }
 
         internal void ProcessNetworkError(string reason, int code, eFeedType type)
@@ -106,7 +115,7 @@ namespace PelteTra
             else
                 errorText = reason;
             mStatus.systemCode = code;
-            mStatus.errorCode = ConnectionStatus.ErrorCode.NETWORK_ERROR;
+            mStatus.errorCode = ConnectionStatus.ErrorCode.WINSOCKERR;
             mStatus.errorText = errorText;
             Trace.WriteLine("Network error detected: " + errorText + ", code: " + code.ToString());
             AbortConnection(false, true);
@@ -192,7 +201,7 @@ namespace PelteTra
         {
             public AutoResetEvent WaitEvent { get; set; }
             public GetHistoryBarsResult Callback { get; set; }
-            public List<Bar> DataBack { get; set; }
+            public ConcurrentArraySegment<Bar>.ArrayChunkWrapper DataBack { get; set; }
             public String ErrorString { get; set; }
             public Int32 ErrorCode { get; set; }
             public Boolean isAsync { get; set; }
@@ -685,7 +694,7 @@ namespace PelteTra
         /// <summary>
         /// Delegates
         /// </summary>
-        public delegate void GetHistoryBarsResult(List<Bar> bars);
+        public delegate void GetHistoryBarsResult(ConcurrentArraySegment<Bar>.ArrayChunkWrapper bars);
         public delegate void GetRealPosResult(List<MyRealPos> mypos);
         public delegate void GetAlertResult(List<Alert> alerts);
         public delegate void GetMessageResult(String channel, List<SmartMessage> messages);
@@ -711,6 +720,8 @@ namespace PelteTra
 		    DISABLE_MO_ORDER_REQUEST	     = 0x4,
             DISABLE_UPDATE_TIMER             = 0x8, // do not use this timer
             USE_LOCAL_SYMBOL_CACHE           = 0x10,
+            source_matrixid                  = 0x20,
+            ordernoasid                      = 0x40,
             FLAGS_CLEAR                      = 0,
 		};
 		public enum eLogLevel

@@ -38,7 +38,7 @@ namespace PelviZa
 
         protected readonly Dictionary<string, int> UserAccountMap;
 
-        protected PelteTra.Connection.ConnectionState CurrentConnectionState = PelteTra.Connection.ConnectionState.Disconnected;
+        protected PelteTra.Connection.ConnectionState CurrentConnectionState = PelteTra.Connection.ConnectionState.DISCONNECTED;
 
         protected readonly SubscriptionManager<ITicksSubscriber, ConcurrentArraySegment<Trade>.ArrayChunkWrapper> TicksListener;
 
@@ -75,7 +75,7 @@ namespace PelviZa
 
         public bool Connected
         {
-            get { return CurrentConnectionState == PelteTra.Connection.ConnectionState.Connected; }
+            get { return CurrentConnectionState == PelteTra.Connection.ConnectionState.CONNECTED; }
         }
 
         public bool Matrix
@@ -152,7 +152,7 @@ namespace PelviZa
         /// <exception cref="System.InvalidOperationException">Если соединение уже инициализировано</exception>
         public void InitializeConnection( string applicationName )
         {
-            InitializeConnectionInner(applicationName, PelteTra.Connection.eLogLevel.True, PelteTra.Connection.eFlags.source_matrixid | PelteTra.Connection.eFlags.ordernoasid);
+            InitializeConnectionInner(applicationName, PelteTra.Connection.eLogLevel.LOG_FATAL, PelteTra.Connection.eFlags.source_matrixid | PelteTra.Connection.eFlags.ordernoasid);
         }
 
         protected void InitializeConnectionInner(string applicationName, PelteTra.Connection.eLogLevel logLevel, PelteTra.Connection.eFlags connectionFlags)
@@ -562,7 +562,7 @@ namespace PelviZa
                 {
                     try
                     {
-                        Connection.requestHistory(sec.exchange_name, sec.code, interval, from, bars, callback);
+                        Connection.requestHistory(sec.exchange_name, sec.code, interval, from, bars, chunk => { chunk.Reverse(); callback(chunk); });
                         return;
                     }
                     catch (Exception exc)
@@ -618,7 +618,7 @@ namespace PelviZa
         {
             var status = Connection.Status;
 
-            if (status.errorCode == PelteTra.ConnectionStatus.ErrorCode.NONE)
+            if (status.errorCode == PelteTra.ConnectionStatus.ErrorCode.OK)
                 return "";
 
             return Connection.Status.errorText;
@@ -631,15 +631,15 @@ namespace PelviZa
         {
             var errCode = Connection.Status.errorCode;
 
-            if (errCode == PelteTra.ConnectionStatus.ErrorCode.E_NOT_CONNECTED)
+            if (errCode == PelteTra.ConnectionStatus.ErrorCode.USER_DISCONNECT)
                 return false;
 
             switch (PelteTra.ConnectionStatus.canConnect(errCode))
             {
-                case ConnectionStatus.CanConnect.Ignore:
+                case ConnectionStatus.CanConnect.SINGLE_TRY:
                     return this.connectionFailedTry < 1;
           
-                case ConnectionStatus.CanConnect.Manually:
+                case ConnectionStatus.CanConnect.SEVERAL_TRY:
                     return this.connectionFailedTry < AutoReconnectTry;
             }
 
@@ -650,7 +650,7 @@ namespace PelviZa
         {
             try
             {
-                if (state == PelteTra.Connection.ConnectionState.Connected)
+                if (state == PelteTra.Connection.ConnectionState.CONNECTED)
                 {
                     Symbols.Clear();
 
@@ -666,11 +666,11 @@ namespace PelviZa
                     connectionFailedTry = 0;
                 }
 
-                if (state == PelteTra.Connection.ConnectionState.Disconnected)
+                if (state == PelteTra.Connection.ConnectionState.DISCONNECTED)
                 {
-                    if (Connection.Status.errorCode != PelteTra.ConnectionStatus.ErrorCode.NONE)
+                    if (Connection.Status.errorCode != PelteTra.ConnectionStatus.ErrorCode.OK)
                     {
-                        if(Connection.Status.errorCode != ConnectionStatus.ErrorCode.E_NOT_CONNECTED) //отменили попытку соединения
+                        if(Connection.Status.errorCode != ConnectionStatus.ErrorCode.USER_DISCONNECT) //отменили попытку соединения
                         {
                             OnConnectionError(string.Format("Ошибка соединения: {0:D} {1}", Connection.Status.errorCode, Connection.Status.errorText.Trim()));
                             connectionFailedTry++;
@@ -679,12 +679,12 @@ namespace PelviZa
                 }
 
                 CurrentConnectionState = state;
-                FireConnectionStatusEvent(CurrentConnectionState == PelteTra.Connection.ConnectionState.Connected);
+                FireConnectionStatusEvent(CurrentConnectionState == PelteTra.Connection.ConnectionState.CONNECTED);
             }
             catch (Exception exc)
             {
                 OnConnectionError(string.Format("Ошибка соединения: {0}", exc.Message));
-                CurrentConnectionState = PelteTra.Connection.ConnectionState.Disconnected;
+                CurrentConnectionState = PelteTra.Connection.ConnectionState.DISCONNECTED;
                 FireConnectionStatusEvent(false);
             }
         }
@@ -814,7 +814,7 @@ namespace PelviZa
                 throw new ArgumentException("Пароль не должен быть пустым");
             }
 
-            CurrentConnectionState = PelteTra.Connection.ConnectionState.Connecting;
+            CurrentConnectionState = PelteTra.Connection.ConnectionState.CONNECTION_INITIATED;
             Connection.Login(server, (ushort)port, connectionData.Login, connectionData.Password);
         }
 
@@ -1449,7 +1449,7 @@ namespace PelviZa
 
         public void ExecuteOrder(string portfolioName, string exchangeName, string symbol, PelteTra.MyOrder.OrderAction orderAction, int quantity, double entryPrice, PelteTra.MyOrder.OrderType orderType, PelteTra.MyOrder.OrderValidity orderValidity, int markId = 0)
         {
-            this.PExecuteOrder(portfolioName, exchangeName, symbol, orderAction, quantity, entryPrice, orderType, orderValidity, PelteTra.MyOrder.OrderExecBehavior.CallWhenup, markId, CreatePinedOrderActionResult(this.OrderPerformedCallback));
+            this.PExecuteOrder(portfolioName, exchangeName, symbol, orderAction, quantity, entryPrice, orderType, orderValidity, PelteTra.MyOrder.OrderExecBehavior.OEB_NORMAL, markId, CreatePinedOrderActionResult(this.OrderPerformedCallback));
         }
 
         /// <summary>
@@ -1481,7 +1481,7 @@ namespace PelviZa
             int quantity, double entryPrice, PelteTra.MyOrder.OrderType orderType, PelteTra.MyOrder.OrderValidity orderValidity,
             int markId, OrderActionCallback reportCallback)
         {
-            this.PExecuteOrder(portfolioName, exchangeName, symbol, orderAction, quantity, entryPrice, orderType, orderValidity, PelteTra.MyOrder.OrderExecBehavior.CallWhenup, markId, CreatePinedOrderActionResult(reportCallback));
+            this.PExecuteOrder(portfolioName, exchangeName, symbol, orderAction, quantity, entryPrice, orderType, orderValidity, PelteTra.MyOrder.OrderExecBehavior.OEB_NORMAL, markId, CreatePinedOrderActionResult(reportCallback));
         }
 
         /// <summary>
@@ -1507,7 +1507,7 @@ namespace PelviZa
 
             bool bCheckFailed = false;
 
-            if (orderType != PelteTra.MyOrder.OrderType.MarketLimit && orderType != PelteTra.MyOrder.OrderType.AhLimit)
+            if (orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_MARKET && orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_LIMIT)
             {
                 message = "Неверно указан тип приказа"; // Entered a type of order
                 bCheckFailed = true;
@@ -1520,32 +1520,32 @@ namespace PelviZa
                 return;
             }
 
-            if (orderType == PelteTra.MyOrder.OrderType.MarketLimit && UseSlippageForMarketOrder && slippage > 0)
+            if (orderType == PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_MARKET && UseSlippageForMarketOrder && slippage > 0)
             {
                 var lastQuote = GetLastQuote(symbol);
                 switch (orderAction)
                 {
-                    case PelteTra.MyOrder.OrderAction.Buy:
-                    case PelteTra.MyOrder.OrderAction.Cover:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_BUY:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_CLOSE_SHORT:
                         if (lastQuote.ask > 0)
                         {
                             entryPrice = lastQuote.ask + slippage;
-                            orderType = PelteTra.MyOrder.OrderType.AhLimit;
+                            orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_LIMIT;
                         }
                         break;
 
-                    case PelteTra.MyOrder.OrderAction.Sell:
-                    case PelteTra.MyOrder.OrderAction.Short:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL_SHORT:
                         if (lastQuote.bid > 0)
                         {
                             entryPrice = lastQuote.bid - slippage;
-                            orderType = PelteTra.MyOrder.OrderType.AhLimit;
+                            orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_LIMIT;
                         }
                         break;
                 }
             }
 
-            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, PelteTra.MyOrder.OrderCond.Trigger, entryPrice, 0.0, quantity, null, null, 0, behavior, markId, report);
+            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, PelteTra.MyOrder.OrderCond.ST_ORDER_COND_NONE, entryPrice, 0.0, quantity, null, null, 0, behavior, markId, report);
         }
 
         protected virtual string GetErrorOrderMessage(
@@ -1622,7 +1622,7 @@ namespace PelviZa
 
             bool bCheckFailed = false;
 
-            if (orderType != PelteTra.MyOrder.OrderType.MarketStop && orderType != PelteTra.MyOrder.OrderType.Protect)
+            if (orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_STOP && orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_STOP_LIMIT)
             {
                 message = "Неверно указан тип приказа"; // Entered a type of order
                 bCheckFailed = true;
@@ -1635,25 +1635,25 @@ namespace PelviZa
                 return;
             }
 
-            if (orderType == PelteTra.MyOrder.OrderType.MarketStop && UseSlippageForStopOrder && slippage > 0)
+            if (orderType == PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_STOP && UseSlippageForStopOrder && slippage > 0)
             {
                 switch (orderAction)
                 {
-                    case PelteTra.MyOrder.OrderAction.Buy:
-                    case PelteTra.MyOrder.OrderAction.Cover:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_BUY:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_CLOSE_SHORT:
                         entryPrice = stopPrice + slippage;
-                        orderType = PelteTra.MyOrder.OrderType.Protect;
+                        orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_STOP_LIMIT;
                         break;
 
-                    case PelteTra.MyOrder.OrderAction.Sell:
-                    case PelteTra.MyOrder.OrderAction.Short:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL_SHORT:
                         entryPrice = stopPrice - slippage;
-                        orderType = PelteTra.MyOrder.OrderType.Protect;
+                        orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_STOP_LIMIT;
                         break;
                 }
             }
 
-            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, PelteTra.MyOrder.OrderCond.Trigger, entryPrice, stopPrice, quantity, null, null, 0, PelteTra.MyOrder.OrderExecBehavior.CallWhenup, markId, report);
+            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, PelteTra.MyOrder.OrderCond.ST_ORDER_COND_NONE, entryPrice, stopPrice, quantity, null, null, 0, PelteTra.MyOrder.OrderExecBehavior.OEB_NORMAL, markId, report);
         }
 
         /// <summary>
@@ -1723,13 +1723,13 @@ namespace PelviZa
             {
                 switch (orderAction)
                 {
-                    case PelteTra.MyOrder.OrderAction.Buy:
-                    case PelteTra.MyOrder.OrderAction.Cover:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_BUY:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_CLOSE_SHORT:
                         priceLimit = priceStop + slippage;
                         break;
 
-                    case PelteTra.MyOrder.OrderAction.Sell:
-                    case PelteTra.MyOrder.OrderAction.Short:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL_SHORT:
                         priceLimit = priceStop - slippage;
                         break;
                 }
@@ -1813,7 +1813,7 @@ namespace PelviZa
 
             bool bCheckFailed = false;
 
-            if (orderType != PelteTra.MyOrder.OrderType.MarketLimitIfTouched && orderType != PelteTra.MyOrder.OrderType.IfTouched)
+            if (orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_INTEL_LIMIT && orderType != PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_INTEL_MARKET)
             {
                 message = "Неверно указан тип приказа"; // Entered a type of order
                 bCheckFailed = true;
@@ -1826,32 +1826,32 @@ namespace PelviZa
                 return;
             }
 
-            if (orderType == PelteTra.MyOrder.OrderType.IfTouched && UseSlippageForMarketOrder && slippage > 0)
+            if (orderType == PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_INTEL_MARKET && UseSlippageForMarketOrder && slippage > 0)
             {
                 var lastQuote = this.GetLastQuote(symbol);
                 switch (orderAction)
                 {
-                    case PelteTra.MyOrder.OrderAction.Buy:
-                    case PelteTra.MyOrder.OrderAction.Cover:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_BUY:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_CLOSE_SHORT:
                         if (lastQuote.ask > 0)
                         {
                             entryPrice = lastQuote.ask + slippage;
-                            orderType = PelteTra.MyOrder.OrderType.MarketLimitIfTouched;
+                            orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_INTEL_LIMIT;
                         }
                         break;
 
-                    case PelteTra.MyOrder.OrderAction.Sell:
-                    case PelteTra.MyOrder.OrderAction.Short:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL:
+                    case PelteTra.MyOrder.OrderAction.ST_ORDER_ACTION_SELL_SHORT:
                         if (lastQuote.bid > 0)
                         {
                             entryPrice = lastQuote.bid - slippage;
-                            orderType = PelteTra.MyOrder.OrderType.MarketLimitIfTouched;
+                            orderType = PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_INTEL_LIMIT;
                         }
                         break;
                 }
             }
 
-            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, cond, entryPrice, stopPrice, quantity, condExchange, condSymbol, condPrice, PelteTra.MyOrder.OrderExecBehavior.CallWhenup, mark_id, report);
+            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, orderType, orderValidity, cond, entryPrice, stopPrice, quantity, condExchange, condSymbol, condPrice, PelteTra.MyOrder.OrderExecBehavior.OEB_NORMAL, mark_id, report);
         }
 
         public void ExecuteExpireOrder(string portfolioName, string exchangeName, string symbol, int quantity, int markId = 0)
@@ -1941,7 +1941,7 @@ namespace PelviZa
 
             if (!CheckOrder(ref portfolioName, exchangeName, symbol, orderAction, quantity, out slippage, out message))
             {
-                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.Iceberg, entryPrice, 0);
+                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, entryPrice, 0);
                 report(0, markId, false, message);
                 return;
             }
@@ -2004,12 +2004,12 @@ namespace PelviZa
 
             if (!CheckOrder(ref portfolioName, exchangeName, symbol, orderAction, quantity, out slippage, out message))
             {
-                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.Iceberg, entryPrice, 0);
+                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, entryPrice, 0);
                 report(0, mark_id, false, message);
                 return;
             }
             
-            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, PelteTra.MyOrder.OrderType.Repo, orderValidity, PelteTra.MyOrder.OrderCond.Trigger, entryPrice, 0.0, quantity, "", "", 0, PelteTra.MyOrder.OrderExecBehavior.CallWhenup, mark_id, report);
+            Connection.placeOrder(portfolioName, exchangeName, symbol, orderAction, PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_REPO_CC, orderValidity, PelteTra.MyOrder.OrderCond.ST_ORDER_COND_NONE, entryPrice, 0.0, quantity, "", "", 0, PelteTra.MyOrder.OrderExecBehavior.OEB_NORMAL, mark_id, report);
         }
         #endregion
 
@@ -2105,7 +2105,7 @@ namespace PelviZa
         #region IDisposable
         public void Dispose()
         {
-            if (CurrentConnectionState == PelteTra.Connection.ConnectionState.Connected)
+            if (CurrentConnectionState == PelteTra.Connection.ConnectionState.CONNECTED)
             {
                 Disconnect();
             }

@@ -117,7 +117,10 @@ namespace PelraTro.Collections
                 newArray = ConcurrentArraySegmentManager<Bar>.Instance.GetArrayChunk(barsCnt);
             }
 
-            ConcurrentArraySegment<Bar>.ArrayChunkWrapper.CopyTo(this.barChunk, newArray, 0, addCount, currCount);
+            if (currCount > 0)
+            {
+                ConcurrentArraySegment<Bar>.ArrayChunkWrapper.CopyTo(this.barChunk, newArray, 0, addCount, currCount);
+            }
 
             ConcurrentArraySegment<Bar>.ArrayChunkWrapper.CopyTo(barsToInsert, newArray, 0, 0, addCount);
 
