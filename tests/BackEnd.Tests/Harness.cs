@@ -11,7 +11,7 @@ using Xunit;
 namespace BackEnd.Tests
 {
     // A trading program's connector: runs the queued events itself, records what the connector reports
-    public class TestConnector : MatrixConnector, IPortfolioListener
+    public class TestConnector : MatrixConnector
     {
         public readonly List<bool> States = new List<bool>();
         public readonly List<string> Errors = new List<string>();
@@ -44,18 +44,6 @@ namespace BackEnd.Tests
             return true;
         }
 
-        // the portfolio listener
-        public readonly List<Portfolio> MyPortfolios = new List<Portfolio>();
-        public readonly List<MyOrder> Orders = new List<MyOrder>();
-        public readonly List<MyTrade> Trades = new List<MyTrade>();
-        public readonly List<OpenPos> OpenPositions = new List<OpenPos>();
-        public readonly List<ClosePos> ClosedPositions = new List<ClosePos>();
-        public void SetMyPortfolio(Portfolio portf) { MyPortfolios.Add(portf); }
-        public void SetMyOrders(IEnumerable<MyOrder> myorders) { Orders.AddRange(myorders); }
-        public void SetMyTrades(IEnumerable<MyTrade> mytrade) { Trades.AddRange(mytrade); }
-        public void SetOpenPos(IEnumerable<OpenPos> openpos) { OpenPositions.AddRange(openpos); }
-        public void SetClosePos(IEnumerable<ClosePos> closepos) { ClosedPositions.AddRange(closepos); }
-
         // runs the queued events until done
         public void WaitFor(Func<bool> done)
         {
@@ -73,6 +61,20 @@ namespace BackEnd.Tests
             Thread.Sleep(20);
             Process();
         }
+    }
+
+    public class PortfolioListener : IPortfolioListener
+    {
+        public readonly List<Portfolio> MyPortfolios = new List<Portfolio>();
+        public readonly List<MyOrder> Orders = new List<MyOrder>();
+        public readonly List<MyTrade> Trades = new List<MyTrade>();
+        public readonly List<OpenPos> OpenPositions = new List<OpenPos>();
+        public readonly List<ClosePos> ClosedPositions = new List<ClosePos>();
+        public void SetMyPortfolio(Portfolio portf) { MyPortfolios.Add(portf); }
+        public void SetMyOrders(IEnumerable<MyOrder> myorders) { Orders.AddRange(myorders); }
+        public void SetMyTrades(IEnumerable<MyTrade> mytrade) { Trades.AddRange(mytrade); }
+        public void SetOpenPos(IEnumerable<OpenPos> openpos) { OpenPositions.AddRange(openpos); }
+        public void SetClosePos(IEnumerable<ClosePos> closepos) { ClosedPositions.AddRange(closepos); }
     }
 
     public class Listener : IQuotesSubscriber, ITicksSubscriber, IDomSnapshoptSubscriber, IAlertsSubscriber, IMessagesSubscriber
