@@ -147,8 +147,8 @@ namespace PelteTra
                     FireOpenPosCb(portfolioName, openpos);
                 }
 
-                //orders with last price
-                List<MyOrder> myorders = mPortfolioCache.GetMyOrders(portfolioName).FindAll(order => order.security == quote.security_name);
+                //active orders with last price
+                List<MyOrder> myorders = mPortfolioCache.GetMyOrders(portfolioName).FindAll(order => order.security == quote.security_name && MyOrder.IsActive(order));
                 if (myorders.Count > 0)
                 {
                     for (int i = 0; i < myorders.Count; i++)

@@ -69,6 +69,11 @@ namespace BackEnd.Tests
 
             Assert.Equal(new[] { "ST_ORDER_TYPE_LIMIT", "ST_ORDER_TYPE_LIMIT" }, listener.Orders.Select(o => o.type.ToString()));
             Assert.Equal(new[] { 251.5, 249.5 }, listener.Orders.Select(o => o.price));
+
+            // a new quote merges its last price into the active orders
+            server.PublishQuote(World.Quote("SBER", 250, 251, 250.7));
+            connector.WaitFor(() => listener.Orders.Count == 4);
+            Assert.Equal(new[] { 250.7, 250.7 }, listener.Orders.Skip(2).Select(o => o.lastPrice));
         }
 
         [Fact]
