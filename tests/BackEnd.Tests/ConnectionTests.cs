@@ -21,7 +21,7 @@ namespace BackEnd.Tests
             connector.ConnectionState += states.Add;
             connector.InitializeConnection("tests");
             connector.Connect(data);
-            for (int i = 0; i < 200 && !connector.Connected; i++)
+            for (int i = 0; i < 200 && states.Count == 0; i++)
                 Thread.Sleep(10);
 
             Assert.Equal(new[] { true }, states);
