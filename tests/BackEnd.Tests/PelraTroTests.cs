@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using PelraTro.Collections;
 using PelraTro.Helpers;
 using PelraTro.LogSevice;
@@ -252,6 +254,53 @@ namespace BackEnd.Tests
             {
                 DirtyObjectPoolContainer.Disabled = false;
             }
+        }
+
+        [Fact]
+        public void AnExhaustedSegmentGoesBackToItsPoolOnce()
+        {
+            ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<Guid>>.Initialize(0, 4);
+            var pool = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<Guid>>.Instance;
+            var segment = new ConcurrentArraySegment<Guid>(2);
+            ConcurrentArraySegment<Guid>.ArrayChunkWrapper chunk, failed;
+            bool tooLarge;
+            Assert.True(segment.TryGetArrayChunk(2, out chunk, out tooLarge));
+            Assert.False(segment.TryGetArrayChunk(1, out failed, out tooLarge));
+            Assert.Equal(0, pool.CountAvailable);
+            chunk.Dispose();
+            Assert.Equal(1, pool.CountAvailable);
+            Assert.False(segment.TryGetArrayChunk(1, out failed, out tooLarge));
+            Assert.False(segment.TryGetArrayChunk(1, out failed, out tooLarge));
+            Assert.Equal(1, pool.CountAvailable);
+        }
+
+        public struct Owner
+        {
+            public int Id;
+        }
+
+        [Fact]
+        public void ChunksTakenOnSeveralThreadsDoNotOverlap()
+        {
+            ConcurrentArraySegment<Owner>.Initialize(64);
+            int overwritten = 0;
+            Parallel.For(0, 4, thread =>
+            {
+                var random = new Random(thread);
+                for (int i = 0; i < 200000; i++)
+                {
+                    var chunk = ConcurrentArraySegmentManager<Owner>.Instance.GetArrayChunk(random.Next(1, 10));
+                    int id = thread * 1000000 + i;
+                    for (int k = 0; k < chunk.Length; k++)
+                        chunk[k] = new Owner { Id = id };
+                    Thread.SpinWait(random.Next(50));
+                    for (int k = 0; k < chunk.Length; k++)
+                        if (chunk[k].Id != id)
+                            Interlocked.Increment(ref overwritten);
+                    chunk.Dispose();
+                }
+            });
+            Assert.Equal(0, overwritten);
         }
 
         [Fact]

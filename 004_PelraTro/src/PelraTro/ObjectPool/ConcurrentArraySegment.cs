@@ -47,6 +47,8 @@ namespace PelraTro.ObjectPool
 
         public bool TryGetArrayChunk(int chunkLength, out ArrayChunkWrapper chunk, out bool tooLarge)
         {
+            // counted out before the space is taken, so that a failing request sees every chunk in progress
+            Interlocked.Increment(ref chunksOutside);
             var result = (int) Interlocked.Add(ref currentOffset, chunkLength);
             tooLarge = chunkLength > innerArray.Length;
             var acquired = result <= innerArray.Length;
@@ -54,16 +56,13 @@ namespace PelraTro.ObjectPool
             {
                 chunk = DirtyPoolHelper.Get<ArrayChunkWrapper>();
                 chunk.Reset(this, result - chunkLength, chunkLength);
-                Interlocked.Increment(ref chunksOutside);
             }
             else
             {
-                var leftChunks = Interlocked.Read(ref chunksOutside);
-                if (leftChunks > 0)
-                {
-                    Interlocked.Exchange(ref filled, 1);
-                }
-                else
+                Interlocked.CompareExchange(ref filled, 1, 0);
+                var leftChunks = Interlocked.Decrement(ref chunksOutside);
+                // back to the pool once, by the request or the returned chunk that leaves no chunk out
+                if (leftChunks == 0 && Interlocked.CompareExchange(ref filled, 2, 1) == 1)
                 {
                     var instance = this;
                     var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(instance);
@@ -78,8 +77,8 @@ namespace PelraTro.ObjectPool
         private void ReturnChunk()
         {
             var result = Interlocked.Decrement(ref chunksOutside);
-            var isFilled = Interlocked.Read(ref filled) == 1;
-            if (isFilled && result == 0)
+            // filled: 1 once a request failed, 2 once the segment went back to the pool
+            if (result == 0 && Interlocked.CompareExchange(ref filled, 2, 1) == 1)
             {
                 var instance = this;
                 var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(instance);

@@ -26,18 +26,21 @@ namespace PelraTro.ObjectPool
                 {
                     if (ReferenceEquals(oldArraySegment, arraySegment))
                     {
+                        // reset before it is published: other threads read arraySegment outside the lock
+                        ConcurrentArraySegment<TData> newArraySegment;
                         if (!endOfFreespace)
                         {
-                            arraySegment = DirtyPoolHelper.Get<ConcurrentArraySegment<TData>>();
-                            arraySegment.Reset(true);
+                            newArraySegment = DirtyPoolHelper.Get<ConcurrentArraySegment<TData>>();
+                            newArraySegment.Reset(true);
                         }
                         else
                         {
                             Trace.TraceWarning("!!!!!!!! Too large ArrayChunkWrapper requested: Count={0} -> create new BIG array in LOH ({1})" , chunkLength, typeof(TData));
-                            arraySegment = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance
+                            newArraySegment = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance
                                 .CreateObject(() => new ConcurrentArraySegment<TData>(chunkLength));
-                            arraySegment.Reset(true);
+                            newArraySegment.Reset(true);
                         }
+                        arraySegment = newArraySegment;
                     }
                     oldArraySegment = arraySegment;
                 }
