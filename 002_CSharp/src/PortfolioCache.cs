@@ -432,7 +432,15 @@ namespace PelteTra
 
         public void ClearCache()
         {
-            mInternalCache.Clear();
+            try
+            {
+                mPortfolioMonitor.AcquireWriterLock(-1);
+                mInternalCache.Clear();
+            }
+            finally
+            {
+                mPortfolioMonitor.ReleaseWriterLock();
+            }
         }
     }
 }

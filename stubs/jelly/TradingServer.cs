@@ -41,6 +41,8 @@ namespace jelly
         internal readonly Dictionary<string, List<SmartMessage>> messages = new Dictionary<string, List<SmartMessage>>();
         internal readonly Dictionary<string, List<Bar>> history = new Dictionary<string, List<Bar>>();
         internal readonly Dictionary<long, string> cancelDescriptions = new Dictionary<long, string>();
+        internal readonly Dictionary<long, double> priceLimits = new Dictionary<long, double>();
+        internal readonly Dictionary<long, double> amountSteps = new Dictionary<long, double>();
         internal long lastOrderNo, lastAlertNo, lastMessageId;
 
         public readonly List<Exchange> Exchanges = new List<Exchange>();
@@ -440,11 +442,16 @@ namespace jelly
                 Enqueue(c => report(orderno, markId, succeded, message));
         }
 
-        internal void PlaceOrder(MyOrder order, Connection.OrderActionResult report)
+        /// <summary>
+        /// The condition's security must be on condExchange; the limit price of a take-stop order and the amount step of an iceberg are kept by its number
+        /// </summary>
+        internal void PlaceOrder(MyOrder order, string condExchange, double priceLimit, double amountStep, Connection.OrderActionResult report)
         {
             lock (server.sync)
             {
                 var refusal = server.Refusal(user, order.portfolio, order.exchange, order.security);
+                if (refusal == null && order.cond != MyOrder.OrderCond.ST_ORDER_COND_NONE)
+                    refusal = server.Refusal(user, order.portfolio, condExchange, order.condSecurity);
                 if (refusal != null)
                 {
                     Report(report, 0, order.mark_order_id, false, refusal);
@@ -455,6 +462,10 @@ namespace jelly
                 order.dateTime = DateTime.Now;
                 order.version = 1;
                 server.Data(order.portfolio).Orders.Add(order);
+                if (order.type == MyOrder.OrderType.ST_ORDER_TYPE_SPOTLOSS_TAKEPROFIT)
+                    server.priceLimits[order.orderno] = priceLimit;
+                if (order.type == MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG)
+                    server.amountSteps[order.orderno] = amountStep;
                 Report(report, order.orderno, order.mark_order_id, true, "Заявка принята");
                 server.PushOrder(order);
             }

@@ -45,11 +45,13 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { 240.0, 241.0 }, new[] { orders[3].price, orders[3].priceStop });
             Assert.Equal(MyOrder.OrderType.ST_ORDER_TYPE_SPOTLOSS_TAKEPROFIT, orders[4].type);
             Assert.Equal(new[] { 270.0, 240.0 }, new[] { orders[4].price, orders[4].priceStop });
+            Assert.Equal(239, server.priceLimits[orders[4].orderno]);
             Assert.Equal(MyOrder.OrderCond.ST_ORDER_COND_RAISE, orders[5].cond);
             Assert.Equal("GAZP", orders[5].condSecurity);
             Assert.Equal(150, orders[5].condVal);
             Assert.Equal(MyOrder.OrderType.ST_ORDER_TYPE_EXPIRY_ORDER, orders[6].type);
             Assert.Equal(MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, orders[7].type);
+            Assert.Equal(2, server.amountSteps[orders[7].orderno]);
         }
 
         [Fact]
@@ -93,10 +95,12 @@ namespace BackEnd.Tests
 
             connector.ExecuteOrder("PF-00009", "EQ", "SBER", buy, 1, 250, MyOrder.OrderType.ST_ORDER_TYPE_LIMIT, day, 4, report);
             connector.ExecuteOrder("PF-00001", "EQ", "XXXX", buy, 1, 250, MyOrder.OrderType.ST_ORDER_TYPE_LIMIT, day, 5, report);
-            connector.WaitFor(() => reports.Count == 5);
+            connector.ExecuteIQOrder("PF-00001", "EQ", "SBER", buy, 1, 250, 0, MyOrder.OrderType.ST_ORDER_TYPE_INTEL_LIMIT, day, MyOrder.OrderCond.ST_ORDER_COND_RAISE, "RTS_FUT", "GAZP", 150, 6, report);
+            connector.WaitFor(() => reports.Count == 6);
             connector.Drain();
             Assert.Equal("0|4|False|Портфель не найден: PF-00009", reports[3]);
             Assert.Equal("0|5|False|Инструмент не найден: XXXX", reports[4]);
+            Assert.Equal("0|6|False|Инструмент не найден: GAZP", reports[5]);
             Assert.Empty(listener.Orders);
         }
 

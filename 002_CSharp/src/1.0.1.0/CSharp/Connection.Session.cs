@@ -261,7 +261,12 @@ namespace PelteTra
         /// </summary>
         public void placeOrder(string portfolio, string exchange, string security, MyOrder.OrderAction action, MyOrder.OrderType type, MyOrder.OrderValidity validity, MyOrder.OrderCond cond, double price, double stopPrice, double amount, string condExchange, string condSecurity, double condValue, MyOrder.OrderExecBehavior behavior, long markId, OrderActionResult report)
         {
-            Session.PlaceOrder(new MyOrder { portfolio = portfolio, exchange = exchange, security = security, action = action, type = type, validity = validity, cond = cond, price = price, priceStop = stopPrice, amount = amount, condSecurity = condSecurity, condVal = condValue, behavior = behavior, mark_order_id = markId }, report);
+            placeOrder(portfolio, exchange, security, action, type, validity, cond, price, stopPrice, amount, condExchange, condSecurity, condValue, behavior, markId, 0, 0, report);
+        }
+        // priceLimit of a take-stop order, amountStep of an iceberg: MyOrder has no field for them
+        private void placeOrder(string portfolio, string exchange, string security, MyOrder.OrderAction action, MyOrder.OrderType type, MyOrder.OrderValidity validity, MyOrder.OrderCond cond, double price, double stopPrice, double amount, string condExchange, string condSecurity, double condValue, MyOrder.OrderExecBehavior behavior, long markId, double priceLimit, double amountStep, OrderActionResult report)
+        {
+            Session.PlaceOrder(new MyOrder { portfolio = portfolio, exchange = exchange, security = security, action = action, type = type, validity = validity, cond = cond, price = price, priceStop = stopPrice, amount = amount, condSecurity = condSecurity, condVal = condValue, behavior = behavior, mark_order_id = markId }, condExchange, priceLimit, amountStep, report);
         }
         public void placeExpireOrder(string portfolio, string exchange, string security, double amount, long markId, OrderActionResult report)
         {
@@ -269,11 +274,11 @@ namespace PelteTra
         }
         public void placeIcebergOrder(string portfolio, string exchange, string security, MyOrder.OrderAction action, MyOrder.OrderValidity validity, double price, double amount, double amountStep, long markId, OrderActionResult report)
         {
-            placeOrder(portfolio, exchange, security, action, MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, validity, MyOrder.OrderCond.ST_ORDER_COND_NONE, price, 0, amount, null, null, 0, MyOrder.OrderExecBehavior.OEB_NORMAL, markId, report);
+            placeOrder(portfolio, exchange, security, action, MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, validity, MyOrder.OrderCond.ST_ORDER_COND_NONE, price, 0, amount, null, null, 0, MyOrder.OrderExecBehavior.OEB_NORMAL, markId, 0, amountStep, report);
         }
         public void placeTakeStopOrder(string portfolio, string exchange, string security, MyOrder.OrderAction action, double amount, double priceTake, double priceStop, double priceLimit, MyOrder.OrderValidity validity, long markId, OrderActionResult report)
         {
-            placeOrder(portfolio, exchange, security, action, MyOrder.OrderType.ST_ORDER_TYPE_SPOTLOSS_TAKEPROFIT, validity, MyOrder.OrderCond.ST_ORDER_COND_NONE, priceTake, priceStop, amount, null, null, 0, MyOrder.OrderExecBehavior.OEB_NORMAL, markId, report);
+            placeOrder(portfolio, exchange, security, action, MyOrder.OrderType.ST_ORDER_TYPE_SPOTLOSS_TAKEPROFIT, validity, MyOrder.OrderCond.ST_ORDER_COND_NONE, priceTake, priceStop, amount, null, null, 0, MyOrder.OrderExecBehavior.OEB_NORMAL, markId, priceLimit, 0, report);
         }
         public void cancelOrder(string portfolio, string exchange, string security, MyOrder.OrderType type, long orderno, OrderActionResult report)
         {

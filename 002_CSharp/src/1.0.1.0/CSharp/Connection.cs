@@ -579,8 +579,8 @@ namespace PelteTra
         }
         public void Dispose()
         {
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            // Dispose(true), GC.SuppressFinalize and the native part's release
+            FinalizeConnection();
         }
 
         public unsafe static void* OrderActionResultToPointer(Connection.OrderActionResult delegateObject)
