@@ -64,8 +64,7 @@ namespace PelraTro.Collections
         private int GetRealIdx(int i)
         {
             var idxShift = bufferDirection == BufferDirection.Reversed ? pointer - i : pointer + i + 1;
-            var realI = (idxShift + size)%size;
-            return realI;
+            return (idxShift + size)%size;
         }
 
         public bool Add(T item, out T removedItem)

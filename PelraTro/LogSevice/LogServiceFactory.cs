@@ -69,8 +69,6 @@ namespace PelraTro.LogSevice
                     TryGetLogImplNameFromConfig();
                 }
 
-                string loggerImplementationName=(logImplementationName ?? string.Empty).ToLowerInvariant();
-
                 var instance = new NullLogger(loggerName);
                 if (!allLoggersCache.ContainsKey(loggerName))
                 {

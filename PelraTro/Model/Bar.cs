@@ -44,7 +44,7 @@ namespace PelraTro.Model
         {
             get
             {
-                return new DateTime(TicksClose); ;
+                return new DateTime(TicksClose);
             }
         }
 

@@ -19,9 +19,8 @@ namespace PelraTro.Model
         protected Bar MergeBarsInternal(Bar lastBar, Bar bar)
         {
             var volume = lastBar.Volume + bar.Volume;
-            var oi = bar.OpenInt;
             return new Bar(lastBar.Open, Math.Min(lastBar.Low, bar.Low), Math.Max(lastBar.High, bar.High), bar.Close, volume,
-                lastBar.TicksClose, oi);
+                lastBar.TicksClose, bar.OpenInt);
         }
 
         protected Bar MergeBarsIntraday(Bar lastBar, Bar newBar)

@@ -64,8 +64,7 @@ namespace PelraTro.ObjectPool
                 // back to the pool once, by the request or the returned chunk that leaves no chunk out
                 if (leftChunks == 0 && Interlocked.CompareExchange(ref filled, 2, 1) == 1)
                 {
-                    var instance = this;
-                    var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(instance);
+                    var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(this);
                     if (!chunkReturned)
                         Interlocked.Exchange(ref performGc, 1);
                 }
@@ -80,8 +79,7 @@ namespace PelraTro.ObjectPool
             // filled: 1 once a request failed, 2 once the segment went back to the pool
             if (result == 0 && Interlocked.CompareExchange(ref filled, 2, 1) == 1)
             {
-                var instance = this;
-                var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(instance);
+                var chunkReturned = ConcurrentExpandableDirtyObjectPool<ConcurrentArraySegment<TData>>.Instance.ReturnObject(this);
                 if (!chunkReturned)
                     Interlocked.Exchange(ref performGc, 1);
             }

@@ -27,10 +27,9 @@ namespace PelraTro.ObjectPool
         {
             DirtyObjectPoolContainer.RegisterPool<TPoolObject>(this);
             innerObjectContainer = new ConcurrentQueue<TPoolObject>();
-            var dirtyObjectCount = defaultPoolCapacity;
             maxCapacity = maxPoolCapacity;
 
-            for (var i = 0; i < dirtyObjectCount; i++)
+            for (var i = 0; i < defaultPoolCapacity; i++)
             {
                 var dirtyObject = new TPoolObject();
                 innerObjectContainer.Enqueue(dirtyObject);

@@ -52,8 +52,7 @@ namespace PelraTro.ObjectPool
             if (!fromFinalizer)
                 BeforeReturnToPool();
 
-            var inst = this;
-            return DirtyObjectPoolContainer.ReleaseObject(Type, inst);
+            return DirtyObjectPoolContainer.ReleaseObject(Type, this);
         }
 
         protected virtual void BeforeReturnToPool()
