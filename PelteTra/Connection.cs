@@ -257,10 +257,10 @@ namespace PelteTra
                 mQueuedInstance = null;
             
                 if (mTradesListener != null)
-                    Module1.DeleteTradesListenerCb(mTradesListener, (uint)1);
+                    Module1.DeleteTradesListenerCb(mTradesListener, 1);
                 mTradesListener = null;
                 if (mQuotesListener != null)
-                    Module1.DeleteQuotesListenerCb(mQuotesListener, (uint)1);
+                    Module1.DeleteQuotesListenerCb(mQuotesListener, 1);
                 mQuotesListener = null;
                 if (mBidAskListener != null)
                     Module1.DeleteBidAskListenerCb(mBidAskListener, 1);

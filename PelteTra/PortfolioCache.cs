@@ -148,8 +148,7 @@ namespace PelteTra
                         continue;
                     }
 
-                    MyTrade o = mytrades[i];
-                    cache.TradesCache[key] = o;
+                    cache.TradesCache[key] = mytrades[i];
                     i++;
                 }
             }
@@ -188,8 +187,7 @@ namespace PelteTra
                         cache.OpenPosCache.Add(item.security, v);
                     }
 
-                    DateTime settledate = item.settledate;
-                    v[settledate] = item;
+                    v[item.settledate] = item;
 
                     myopenpos[j] = item;
 
@@ -263,8 +261,7 @@ namespace PelteTra
                         continue;
                     }
 
-                    ClosePos o = myclosepos[i];
-                    cache.ClosePosCache[key] = o;
+                    cache.ClosePosCache[key] = myclosepos[i];
                     i++;
                 }
             }
@@ -286,14 +283,12 @@ namespace PelteTra
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
                     cache = new CacheEntry();
-                    DateTime settledate = portf.settledate;
-                    cache.MyPortfolios[settledate] = portf;
+                    cache.MyPortfolios[portf.settledate] = portf;
                     mInternalCache.Add(portfolio, cache);
                 }
                 else
                 {
-                    DateTime settledate = portf.settledate;
-                    cache.MyPortfolios[settledate] = portf;
+                    cache.MyPortfolios[portf.settledate] = portf;
                 }
             }
             finally

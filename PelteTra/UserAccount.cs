@@ -15,8 +15,7 @@ namespace PelteTra
     {
       get
       {
-        string keyPortfolio = portfolio;
-        return keyPortfolio.Substring(keyPortfolio.Length - 5, 5);
+        return portfolio.Substring(portfolio.Length - 5, 5);
       }
     }
 

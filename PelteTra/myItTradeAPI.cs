@@ -213,7 +213,7 @@ namespace PelteTra
 		public int version { get; set; }
 
 		public int CompareTo(MyOrder other) {
-			return - ((DateTime)this.dateTime).CompareTo(other.dateTime);
+			return - this.dateTime.CompareTo(other.dateTime);
 		}
 
 		public static bool IsActive(OrderState state) {
@@ -299,15 +299,12 @@ namespace PelteTra
 
 		/* comparers */
 		static MyTrade() {
-			TimeComparer  time_tmp = new TimeComparer();
-			NumComparer  num_tmp = new NumComparer();
-
-			MyTrade.time_comparer = (IComparer<MyTrade>)time_tmp;
-			MyTrade.num_comparer = (IComparer<MyTrade>)num_tmp;
+			MyTrade.time_comparer = new TimeComparer();
+			MyTrade.num_comparer = new NumComparer();
 		}
 
 		public int CompareTo(MyTrade other) {
-			return - ((DateTime)this.datetime).CompareTo(other.datetime);
+			return - this.datetime.CompareTo(other.datetime);
 		}
 
 		public struct TimeComparer: IComparer<MyTrade> {
@@ -551,8 +548,7 @@ namespace PelteTra
 		public int CompareTo(Alert other) {
 			int rc = this.status.CompareTo(other.status);
 			if(rc == 0) {
-				DateTime datetime = other.created;
-				return - DateTime.Compare(this.created, datetime);
+				return - DateTime.Compare(this.created, other.created);
 			} else {
 				return (rc);
 			}
