@@ -96,7 +96,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
@@ -130,7 +130,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
@@ -166,7 +166,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
@@ -208,7 +208,7 @@ namespace PelteTra
 
             try
             {
-                mQuoteMonitor.AcquireReaderLock(-1);
+                mQuoteMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 if (mQuoteCache.TryGetValue(item.security, out quote))
                 {
@@ -227,7 +227,7 @@ namespace PelteTra
         {
             try
             {
-                mQuoteMonitor.AcquireWriterLock(-1);
+                mQuoteMonitor.AcquireWriterLock(Timeout.Infinite);
                 mQuoteCache[quote.security_name] = quote;
             }
             finally
@@ -243,7 +243,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
@@ -278,7 +278,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mInternalCache.TryGetValue(portfolio, out cache) == false)
                 {
@@ -306,7 +306,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 //get cache slot
                 if (mInternalCache.TryGetValue(portfolio, out cache))
@@ -331,7 +331,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 //get cache slot
                 if (mInternalCache.TryGetValue(portfolio, out cache))
@@ -356,7 +356,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 //get cache slot
                 if (mInternalCache.TryGetValue(portfolio, out cache))
@@ -381,7 +381,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 //get cache slot
                 if (mInternalCache.TryGetValue(portfolio, out cache))
@@ -409,7 +409,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 //get cache slot
                 if (mInternalCache.TryGetValue(portfolio, out cache))
@@ -429,7 +429,7 @@ namespace PelteTra
         {
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
                 mInternalCache.Clear();
             }
             finally

@@ -28,9 +28,9 @@ namespace PelteTra
             mJellyInstance = jellyInstance;
 
             //get flag cache cancel orders
-            uint cacheCancelOrders = ((uint)flags >> 1) & 0x1;
+            bool noCancelOrdersCaching = (flags & Connection.eFlags.DISABLE_CANCEL_ORDER_CACHING) != 0;
 
-            mPortfolioCache = new PortfolioCache(cacheCancelOrders != 0);
+            mPortfolioCache = new PortfolioCache(noCancelOrdersCaching);
 
             mPortfolioSubscribers = new Dictionary<string, List<IPortfolioListener>>();
             mPortfolioMonitor = new ReaderWriterLock();
@@ -44,7 +44,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mPortfolioSubscribers.TryGetValue(portfolioName, out listeners) == false)
                 {
@@ -101,7 +101,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
 
                 if (mPortfolioSubscribers.TryGetValue(portfolioName, out listeners) == false || listeners.Remove(listener) == false || listeners.Count > 0)
                     return;
@@ -129,7 +129,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
                 portfolioNames = new List<string>(mPortfolioSubscribers.Keys);
             }
             finally
@@ -263,7 +263,7 @@ namespace PelteTra
 
             try
             {
-                mPortfolioMonitor.AcquireReaderLock(-1);
+                mPortfolioMonitor.AcquireReaderLock(Timeout.Infinite);
 
                 if (mPortfolioSubscribers.TryGetValue(portfolioName, out listeners))
                 {
@@ -283,7 +283,7 @@ namespace PelteTra
         {
             try
             {
-                mPortfolioMonitor.AcquireWriterLock(-1);
+                mPortfolioMonitor.AcquireWriterLock(Timeout.Infinite);
                 mPortfolioSubscribers.Clear();
                 mPortfolioCache.ClearCache();
             }
