@@ -196,9 +196,9 @@ namespace PelviZa
 
         public IList<Security> GetSymbols()
         {
-            var dummy = new Security[KnownSymbols.Count];
-            KnownSymbols.Values.CopyTo(dummy, 0);
-            return dummy;
+            var symbols = new Security[KnownSymbols.Count];
+            KnownSymbols.Values.CopyTo(symbols, 0);
+            return symbols;
         }
 
         public int GetSymbolsCount()
@@ -797,7 +797,6 @@ namespace PelviZa
         public void Connect(ConnectionData connectionData)
         {
             var server = connectionData.Server;
-            var port = (uint)connectionData.Port;
 
             if (string.IsNullOrWhiteSpace(server))
             {
@@ -815,7 +814,7 @@ namespace PelviZa
             }
 
             CurrentConnectionState = PelteTra.Connection.ConnectionState.CONNECTION_INITIATED;
-            Connection.Login(server, (ushort)port, connectionData.Login, connectionData.Password);
+            Connection.Login(server, (ushort)connectionData.Port, connectionData.Login, connectionData.Password);
         }
 
         private void FireConnectionStatusEvent(bool isConnected)
@@ -841,12 +840,12 @@ namespace PelviZa
         }
         public void SubscribeAlerts(IAlertsSubscriber listener)
         {
-            AlertsListener.Subscribe(listener, null, null, (exc ,sec) => Connection.SubscribeAlerts(), null, null, false, false);
+            AlertsListener.Subscribe(listener, null, null, (exch ,sec) => Connection.SubscribeAlerts(), null, null, false, false);
         }
 
         public void UnsubscribeAlerts(IAlertsSubscriber listener)
         {
-            AlertsListener.Unsubscribe(listener, (exc, sec) => Connection.UnsubscribeAlerts(), null, null, false, false);
+            AlertsListener.Unsubscribe(listener, (exch, sec) => Connection.UnsubscribeAlerts(), null, null, false, false);
         }
         #endregion
 
@@ -902,8 +901,8 @@ namespace PelviZa
                     {
                     }
                 }, 
-                ( exc, sec ) => Connection.IsAllowedExchange( exc ),
-                (exc, sec) => Connection.subscribeTrades( exc, sec ),
+                ( exch, sec ) => Connection.IsAllowedExchange( exch ),
+                (exch, sec) => Connection.subscribeTrades( exch, sec ),
                 exchange, security, true, true
             );
         }
@@ -913,9 +912,9 @@ namespace PelviZa
             TicksListener.Unsubscribe
             (
                 listener,
-                (exc, sec) =>
+                (exch, sec) =>
                 {
-                    Connection.unsubscribeTrades(exc, sec);
+                    Connection.unsubscribeTrades(exch, sec);
                     ConcurrentArraySegment<Trade>.ArrayChunkWrapper ticks;
                     if (TicksListener.Storage.TryGetValue(sec, out ticks))
                     {
@@ -956,9 +955,9 @@ namespace PelviZa
             TicksListener.UnsubscribeAll
             (
                 listener,
-                (exc, sec) =>
+                (exch, sec) =>
                 {
-                    Connection.unsubscribeTrades(exc, sec);
+                    Connection.unsubscribeTrades(exch, sec);
                     ConcurrentArraySegment<Trade>.ArrayChunkWrapper ticks;
                     if (TicksListener.Storage.TryGetValue(sec, out ticks))
                     {
@@ -993,8 +992,8 @@ namespace PelviZa
                         listener.QuoteUpdate(prevQuote);
                     }
                 },
-                (exc, sec) => Connection.IsAllowedExchange(exc),
-                (exc, sec) => Connection.subscribeQuotes(exc, sec),
+                (exch, sec) => Connection.IsAllowedExchange(exch),
+                (exch, sec) => Connection.subscribeQuotes(exch, sec),
                 exchange,
                 security,
                 true,
@@ -1007,7 +1006,7 @@ namespace PelviZa
             QuotesListener.Unsubscribe
             (
                 listener,
-                (exc, sec) => Connection.unsubscribeQuotes(exc, sec),
+                (exch, sec) => Connection.unsubscribeQuotes(exch, sec),
                 exchange,
                 security,
                 true,
@@ -1020,7 +1019,7 @@ namespace PelviZa
             QuotesListener.UnsubscribeAll
             (
                 listener,
-                (exc, sec) => Connection.unsubscribeQuotes(exc, sec),
+                (exch, sec) => Connection.unsubscribeQuotes(exch, sec),
                 true,
                 true
             );
@@ -1052,8 +1051,8 @@ namespace PelviZa
                     {
                     }
                 },
-                (exc, sec) => Connection.IsAllowedExchange(exc),
-                (exc, sec) => Connection.subscribeBidasks(exc, sec),
+                (exch, sec) => Connection.IsAllowedExchange(exch),
+                (exch, sec) => Connection.subscribeBidasks(exch, sec),
                 exchange,
                 security,
                 true,
@@ -1066,13 +1065,13 @@ namespace PelviZa
             SnapshotListener.Unsubscribe
             (
                 listener,
-                (exc, sec) =>
+                (exch, sec) =>
                 {
-                    Connection.unsubscribeBidasks(exc, sec);
-                    PelraTro.Model.DomSnapshot ticks;
-                    if (SnapshotListener.Storage.TryGetValue(sec, out ticks))
+                    Connection.unsubscribeBidasks(exch, sec);
+                    PelraTro.Model.DomSnapshot snapshot;
+                    if (SnapshotListener.Storage.TryGetValue(sec, out snapshot))
                     {
-                        ticks.RemoveReference();
+                        snapshot.RemoveReference();
                     }
 
                     SnapshotListener.Storage.Remove(sec);
@@ -1089,13 +1088,13 @@ namespace PelviZa
             SnapshotListener.UnsubscribeAll
             (
                 listener,
-                (exc, sec) =>
+                (exch, sec) =>
                 {
-                    Connection.unsubscribeBidasks(exc, sec);
-                    PelraTro.Model.DomSnapshot ticks;
-                    if (SnapshotListener.Storage.TryGetValue(sec, out ticks))
+                    Connection.unsubscribeBidasks(exch, sec);
+                    PelraTro.Model.DomSnapshot snapshot;
+                    if (SnapshotListener.Storage.TryGetValue(sec, out snapshot))
                     {
-                        ticks.RemoveReference();
+                        snapshot.RemoveReference();
                     }
 
                     SnapshotListener.Storage.Remove(sec);
@@ -1351,12 +1350,11 @@ namespace PelviZa
 
             var handles = new GCHandle[2];
 
-            var callback = report;
             var orderPerformedCallback = new PelteTra.Connection.OrderActionResult( (id, markOrderId, succeded, message) => 
                 {
                     try
                     {
-                        callback.Invoke(id, markOrderId, succeded, message);
+                        report.Invoke(id, markOrderId, succeded, message);
                     }
                     catch( Exception exc )
                     {
@@ -1370,7 +1368,7 @@ namespace PelviZa
                 }
             );
 
-            handles[0] = GCHandle.Alloc(callback);
+            handles[0] = GCHandle.Alloc(report);
             handles[1] = GCHandle.Alloc(orderPerformedCallback);
 
             return orderPerformedCallback;
@@ -1382,8 +1380,8 @@ namespace PelviZa
             
             for (int i = 0; i < barsFromServer.Length; i++)
             {
-                var itnbar = barsFromServer[i];
-                bars[i] = new PelraTro.Model.Bar((float)itnbar.open, (float)itnbar.low, (float)itnbar.high, (float)itnbar.close, (float)itnbar.volume, itnbar.datetime.Ticks, (float)itnbar.open_int);
+                var serverBar = barsFromServer[i];
+                bars[i] = new PelraTro.Model.Bar((float)serverBar.open, (float)serverBar.low, (float)serverBar.high, (float)serverBar.close, (float)serverBar.volume, serverBar.datetime.Ticks, (float)serverBar.open_int);
             }
 
             barList.InsertRangeToBegin(bars, 0);
@@ -1400,15 +1398,13 @@ namespace PelviZa
 
             var handles = new GCHandle[3];
 
-            var callback = report;
             var result = new BarCollection(TimeFrame.CreateTimeFrame(timeframe), defaultBarVectorCapacity);
-            var callBack = new PelteTra.Connection.GetHistoryBarsResult((bars) =>
+            var historyBarsResult = new PelteTra.Connection.GetHistoryBarsResult((bars) =>
             {
                 try
                 {
-                        var serverBars = bars;
-                        FillBarListFromServerBars(result, serverBars);
-                        callback.Invoke(result);
+                    FillBarListFromServerBars(result, bars);
+                    report.Invoke(result);
                 }
                 catch (Exception exc)
                 {
@@ -1423,11 +1419,11 @@ namespace PelviZa
             }
             );
 
-            handles[0] = GCHandle.Alloc(callback);
-            handles[1] = GCHandle.Alloc(callBack);
+            handles[0] = GCHandle.Alloc(report);
+            handles[1] = GCHandle.Alloc(historyBarsResult);
             handles[2] = GCHandle.Alloc(result);
 
-            return callBack;
+            return historyBarsResult;
         }
 
         public static void FreeHandle(ref GCHandle handle)
@@ -2223,11 +2219,11 @@ namespace PelviZa
                 Locker.EnterWriteLock();
                 try
                 {
-                    var first = Listeners.Where(l => (!useParameter1 || l.Param1 == parameter1) && (!useParameter2 || l.Param2 == parameter2)).ToList();
+                    var subscribed = Listeners.Where(l => (!useParameter1 || l.Param1 == parameter1) && (!useParameter2 || l.Param2 == parameter2)).ToList();
 
-                    var anySubscriptions = first.Count == 0;
+                    var firstSubscription = subscribed.Count == 0;
 
-                    var existingListener = first.FirstOrDefault(l => l.Listener.Equals(listener));
+                    var existingListener = subscribed.FirstOrDefault(l => l.Listener.Equals(listener));
 
                     if (existingListener != null)
                     {
@@ -2241,7 +2237,7 @@ namespace PelviZa
                         firstUpdateAction(listener);
                     }
 
-                    if (!anySubscriptions || Suspended)
+                    if (!firstSubscription || Suspended)
                     {
                         return;
                     }
