@@ -73,7 +73,7 @@ namespace PelteTra
             {
                 foreach (Security security in securities)
                     security.SetType();
-                NotifySecuriries(securities, exchangeDescr);
+                NotifySecurities(securities, exchangeDescr);
             });
         }
 

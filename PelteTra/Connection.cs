@@ -133,9 +133,9 @@ namespace PelteTra
             mStatus.errorText = errorText;
             AbortConnection(false, true);
         }
-        internal void NotifySecuriries(List<Security> secuririesList, List<Exchange> exchangeDescr)
+        internal void NotifySecurities(List<Security> securitiesList, List<Exchange> exchangeDescr)
         {
-            mSecuritiesCache = secuririesList;
+            mSecuritiesCache = securitiesList;
             mExchanges = exchangeDescr;
             FireConnectionStateChanged(mState);
         }
