@@ -159,7 +159,7 @@ namespace PelteTra
             var session = Session;
             lock (mQuotesSubscr)
             {
-                if (!mQuotesSubscr.Add(security))
+                if (!mQuotesSubscr.Add(exchange + ":" + security))
                     return;
             }
             session.Subscribe(eFeedType.FEED_PRICES, exchange, security, true);
@@ -167,7 +167,7 @@ namespace PelteTra
         public void unsubscribeQuotes(string exchange, string security)
         {
             lock (mQuotesSubscr)
-                mQuotesSubscr.Remove(security);
+                mQuotesSubscr.Remove(exchange + ":" + security);
             Unsubscribe(eFeedType.FEED_PRICES, exchange, security);
         }
         public void subscribeTrades(string exchange, string security)

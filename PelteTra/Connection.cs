@@ -523,7 +523,7 @@ namespace PelteTra
         [return: MarshalAs(UnmanagedType.U1)]
         public bool IsAllowedAccount(String account)
         {
-            foreach (UserAccount ua in mAccounts)
+            foreach (UserAccount ua in getAccounts())
             {
                 if (ua.portfolio.Equals(account))
                     return true;

@@ -90,7 +90,7 @@ namespace jelly
         {
             lock (sync)
             {
-                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_PRICES, quote.security_name)))
+                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_PRICES, quote.exchange_name, quote.security_name)))
                     session.Enqueue(c => c.FirePricesCb(quote));
 
                 foreach (var user in users)
@@ -106,7 +106,7 @@ namespace jelly
                         alert.fired = DateTime.Now;
                         alert.fired_value = value;
                         user.Alerts[i] = alert;
-                        foreach (var session in sessions.Where(s => s.user == user && s.IsSubscribed(Connection.eFeedType.FEED_MESSAGES, "*ALERTS")))
+                        foreach (var session in sessions.Where(s => s.user == user && s.IsSubscribed(Connection.eFeedType.FEED_MESSAGES, null, "*ALERTS")))
                             session.Enqueue(c => c.NotifyMessages("*ALERTS", 0, alert.alertno));
                     }
                 }
@@ -128,10 +128,10 @@ namespace jelly
         {
             lock (sync)
             {
-                foreach (var group in trades.GroupBy(trade => trade.security_name))
+                foreach (var group in trades.GroupBy(trade => new { trade.exchange_name, trade.security_name }))
                 {
                     var list = group.ToList();
-                    foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_ALL_TRADES, group.Key)))
+                    foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_ALL_TRADES, group.Key.exchange_name, group.Key.security_name)))
                         session.Enqueue(c => c.FireTradesCb(list));
                 }
             }
@@ -141,7 +141,7 @@ namespace jelly
         {
             lock (sync)
             {
-                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_BIDASK, snapshot.security)))
+                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_BIDASK, snapshot.exchange, snapshot.security)))
                     session.Enqueue(c => c.FireBidAsksCb(snapshot));
             }
         }
@@ -162,7 +162,7 @@ namespace jelly
                 if (message.datetime == default(DateTime))
                     message.datetime = DateTime.Now;
                 list.Add(message);
-                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_MESSAGES, channel)))
+                foreach (var session in sessions.Where(s => s.IsSubscribed(Connection.eFeedType.FEED_MESSAGES, null, channel)))
                     session.Enqueue(c => c.NotifyMessages(channel, channelId, message.id));
                 return message.id;
             }
@@ -389,7 +389,7 @@ namespace jelly
         }
 
         /// <summary>
-        /// Subscribes or unsubscribes a security (on an exchange the user may use) or a messages channel (exchange null)
+        /// Subscribes or unsubscribes a security on an exchange (one the user may use) or a messages channel (exchange null)
         /// </summary>
         internal void Subscribe(Connection.eFeedType feed, string exchange, string item, bool subscribe)
         {
@@ -399,16 +399,16 @@ namespace jelly
                 if (!subscriptions.TryGetValue(feed, out items))
                     subscriptions.Add(feed, items = new HashSet<string>());
                 if (!subscribe)
-                    items.Remove(item);
+                    items.Remove(exchange + ":" + item);
                 else if (exchange == null || user.Exchanges.Contains(exchange))
-                    items.Add(item);
+                    items.Add(exchange + ":" + item);
             }
         }
 
-        internal bool IsSubscribed(Connection.eFeedType feed, string item)
+        internal bool IsSubscribed(Connection.eFeedType feed, string exchange, string item)
         {
             HashSet<string> items;
-            return subscriptions.TryGetValue(feed, out items) && items.Contains(item);
+            return subscriptions.TryGetValue(feed, out items) && items.Contains(exchange + ":" + item);
         }
 
         internal void SubscribePortfolio(string portfolio, PortfolioGroup group, bool subscribe)
