@@ -64,10 +64,13 @@ namespace PelraTro.ObjectPool
             var typedObj = (TPoolObject)obj;
             typedObj.ClearReferences();
 
-            var curAvailable = Interlocked.Read(ref countAvailable);
+            // a place in the pool is taken by the same compare-exchange that checks it
+            long curAvailable;
+            do
+                curAvailable = Interlocked.Read(ref countAvailable);
+            while (curAvailable < maxCapacity && !obj.ManualCreated && Interlocked.CompareExchange(ref countAvailable, curAvailable + 1, curAvailable) != curAvailable);
             if (curAvailable < maxCapacity && !obj.ManualCreated)
             {
-                Interlocked.Increment(ref countAvailable);
                 Interlocked.Decrement(ref countOutside);
                 innerObjectContainer.Enqueue(typedObj);
                 return true;
