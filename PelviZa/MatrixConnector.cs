@@ -2000,7 +2000,7 @@ namespace PelviZa
 
             if (!CheckOrder(ref portfolioName, exchangeName, symbol, orderAction, quantity, out slippage, out message))
             {
-                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_ICEBERG, entryPrice, 0);
+                message = GetErrorOrderMessage(message, symbol, portfolioName, quantity, orderAction, PelteTra.MyOrder.OrderType.ST_ORDER_TYPE_REPO_CC, entryPrice, 0);
                 report(0, mark_id, false, message);
                 return;
             }
